@@ -45,7 +45,7 @@ namespace HearthBird
             catch (Exception e)
             {
                 stopped = true;
-                patches?.UnpatchSelf();
+                patches?.UnpatchAll(Guid);
                 Logger.LogError("Hearth Bird disabled before use: " + e);
             }
         }
@@ -83,7 +83,7 @@ namespace HearthBird
             Energy?.DestroyHud();
             foreach (Character c in Character.GetAllCharacters())
                 if (c) c.GetComponent<BirdForm>()?.End(false, true);
-            patches?.UnpatchSelf(); Instance = null;
+            patches?.UnpatchAll(Guid); Instance = null;
         }
         internal void Error(string message, Exception e) { Logger.LogWarning(message + ": " + e.Message); }
         internal void Message(string message) { if (Player.m_localPlayer) Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, message); }
