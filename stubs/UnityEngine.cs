@@ -104,7 +104,6 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         internal virtual object Clone() => MemberwiseClone();
         internal void Removed()
         {
@@ -270,6 +269,5 @@ namespace UnityEngine
         Dictionary<int, bool> bools = new();
         internal override object Clone() { var copy = (Animator)MemberwiseClone(); copy.bools = new(bools); return copy; }
         public void SetBool(int id, bool value) => bools[id] = value;
-        public bool GetBool(string name) => bools.GetValueOrDefault(name.GetHashCode());
     }
 }

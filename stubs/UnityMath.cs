@@ -46,7 +46,6 @@ namespace UnityEngine
             if (side.sqrMagnitude < .5f) side = Cross(a, MathF.Abs(a.y) < .9f ? up : right).normalized;
             return (a * MathF.Cos(maxRadiansDelta) + side * MathF.Sin(maxRadiansDelta)) * length;
         }
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
     public struct Quaternion

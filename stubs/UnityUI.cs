@@ -24,7 +24,7 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick = new();
     }
 
-    public sealed class RectOffset { public int left, right, top, bottom; }
+    public sealed class RectOffset { public int left, top, bottom; }
     public sealed class GridLayoutGroup : MonoBehaviour
     {
         public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }

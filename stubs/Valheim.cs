@@ -85,7 +85,6 @@ public class ZDOMan
         var zdo = new ZDO { m_uid = new ZDOID(owner, ++m_nextId), m_owner = owner, m_prefab = prefab };
         return m_objects[zdo.m_uid] = zdo;
     }
-    public void DestroyZDO(ZDO zdo) => m_objects.Remove(zdo.m_uid);
 }
 
 public class ZPackage
@@ -128,7 +127,6 @@ public class ZNetPeer
     public ZRpc m_rpc;
     public object m_socket;
     public bool m_ready;
-    public string m_playerName = "";
     public ZDOID m_characterID;
     public bool IsReady() => m_ready;
 }
@@ -137,7 +135,6 @@ public class ZNet : MonoBehaviour
 {
     public struct PlayerInfo
     {
-        public string m_name;
         public ZDOID m_characterID;
     }
     public static ZNet instance;
@@ -156,7 +153,7 @@ public class ZNet : MonoBehaviour
     {
         foreach (ZNetPeer peer in m_peers)
             if (peer.IsReady() && peer.m_characterID != ZDOID.None)
-                playerList.Add(new PlayerInfo { m_name = peer.m_playerName, m_characterID = peer.m_characterID });
+                playerList.Add(new PlayerInfo { m_characterID = peer.m_characterID });
     }
 }
 
@@ -204,8 +201,8 @@ public class Character : MonoBehaviour
     public Transform m_eye;
     public string m_name = "";
     public Vector3 m_lookDir = Vector3.forward, m_moveDir;
-    public bool m_run, m_dead, m_teleporting, m_inCutscene, m_inIntro, m_attached, m_swimming, m_debugFly, m_inAttack;
-    float m_lastGroundTouch, m_jumpTimer, m_fallTimer, m_maxAirAltitude;
+    public bool m_dead, m_teleporting, m_inCutscene, m_inIntro, m_attached, m_swimming, m_debugFly, m_inAttack;
+    protected float m_lastGroundTouch, m_jumpTimer, m_fallTimer, m_maxAirAltitude;
     protected void Awake() => s_characters.Add(this);
     protected void OnDestroy() => s_characters.Remove(this);
     protected void FixedUpdate() => CustomFixedUpdate(Time.deltaTime);
@@ -246,7 +243,7 @@ public class Player : Character
     public static Player m_localPlayer;
     public long m_playerID;
     public bool m_autoRun, m_attack;
-    bool m_crouchToggled;
+    protected bool m_crouchToggled;
     public Dictionary<string, string> m_customData = new();
     public long GetPlayerID() => m_playerID;
     bool TakeInput() => true;
@@ -260,8 +257,6 @@ public class Player : Character
     {
         m_moveDir = movedir;
         m_attack = attack;
-        m_run = run;
-        if (crouch) m_crouchToggled = !m_crouchToggled;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save() { }
