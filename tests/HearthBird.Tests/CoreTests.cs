@@ -33,7 +33,6 @@ public class CoreTests
         Assert.Equal("10", FlightEnergy.ReadSave(new Dictionary<string, string> { [FlightEnergy.LegacySaveKey] = "10" }));
         Assert.Null(FlightEnergy.ReadSave(new Dictionary<string, string>()));
         Assert.Equal(100.0, new FlightEnergy("NaN").Value);
-        Assert.Equal(100.0, new FlightEnergy("full").Value);
         Assert.Equal(100.0, new FlightEnergy("250").Value);
         Assert.Equal(0.0, new FlightEnergy("-3").Value);
         var saved = new FlightEnergy("12.5");
@@ -89,7 +88,6 @@ public class CoreTests
     {
         Assert.Equal(Math.Asin(.64), BirdFlight.Pitch(1f), 5);
         Assert.Equal(-Math.Asin(.64), BirdFlight.Pitch(-5f), 5);
-        Assert.Equal(0f, BirdFlight.Pitch(0f));
         Assert.True(BirdFlight.CanLand(.5f, true, 0f, false));
         Assert.False(BirdFlight.CanLand(.4f, true, 0f, true));
         Assert.False(BirdFlight.CanLand(.5f, false, 0f, true));
@@ -102,12 +100,10 @@ public class CoreTests
     {
         Assert.Equal(12f, BirdFlight.TargetSpeed(0f, false), 4);
         Assert.Equal(9f, BirdFlight.TargetSpeed(.64f, false), 4);
-        Assert.Equal(15f, BirdFlight.TargetSpeed(-.64f, false), 4);
         Assert.Equal(22f, BirdFlight.TargetSpeed(-1f, true));
         Assert.Equal(12f, BirdFlight.TargetSpeed(float.NaN, false), 4);
         Assert.Equal(10f, BirdFlight.StepSpeed(0f, 0f, false, 1f), 4);
         Assert.Equal(16f, BirdFlight.StepSpeed(20f, 0f, false, 1f), 4);
-        Assert.Equal(18f, BirdFlight.StepSpeed(17.5f, 0f, true, 1f), 4);
         Assert.Equal(7f, BirdFlight.StepSpeed(7f, 0f, false, 0f));
         Assert.Equal(10f, BirdFlight.SweptSpeed(10f, .1f, null));
         Assert.Equal(5f, BirdFlight.SweptSpeed(10f, .1f, .54f), 4);

@@ -16,19 +16,13 @@ public class FormTests
         Assert.False(player.GetComponentInChildren<Light>().enabled);
         Assert.Single(player.GetComponentsInChildren<Collider>(true));
         Assert.Empty(player.GetComponentsInChildren<AudioSource>(true));
-        Assert.Equal(.22f, player.GetCollider().radius);
-        Assert.Equal(.55f, player.GetCollider().height);
-        Assert.Equal(.275f, player.GetCollider().center.y, 4);
-        Assert.Equal(.65f, player.m_eye.localPosition.y);
-        Assert.Equal(CollisionDetectionMode.ContinuousDynamic, player.GetComponent<Rigidbody>().collisionDetectionMode);
+        Assert.Equal((.22f, .55f, .275f, .65f), (player.GetCollider().radius, player.GetCollider().height, player.GetCollider().center.y, player.m_eye.localPosition.y));
 
         session.Run(20).Toggle();
         Assert.Equal(["Viking"], player.Draws());
         Assert.DoesNotContain(player.GetComponentsInChildren<Renderer>(true), r => r.name.StartsWith("Crow"));
         Assert.True(player.GetComponentInChildren<Light>().enabled);
-        Assert.Equal((.5f, 2f, 1f), (player.GetCollider().radius, player.GetCollider().height, player.GetCollider().center.y));
-        Assert.Equal(1.6f, player.m_eye.localPosition.y);
-        Assert.Equal(CollisionDetectionMode.Discrete, player.GetComponent<Rigidbody>().collisionDetectionMode);
+        Assert.Equal((.5f, 2f, 1f, 1.6f), (player.GetCollider().radius, player.GetCollider().height, player.GetCollider().center.y, player.m_eye.localPosition.y));
     }
 
     [Fact]

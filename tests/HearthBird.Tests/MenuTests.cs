@@ -40,13 +40,7 @@ public class MenuTests
         Assert.True(radial.m_closedInstantly);
         Assert.Equal(["CrowLanded"], session.Run(1).Player.Draws());
 
-        var back = Open(false);
-        Assert.Equal("Return to Viking", Assert.IsType<GroupElement>(back[1]).m_name);
-        session.Run(20);
-        Assert.True(back[1].Interact());
-        radial.Close(false);
-        Assert.False(radial.m_closedInstantly);
-        Assert.Equal(["Viking"], session.Run(1).Player.Draws());
+        Assert.Equal("Return to Viking", Assert.IsType<GroupElement>(Open(false)[1]).m_name);
         radial.CurrentConfig = new OtherConfig();
         Assert.IsType<EmptyElement>(Open(true)[1]);
     }

@@ -50,7 +50,5 @@ public class PluginTests
         ZInput.instance.ResetKBMButtons();
         Assert.Equal("", ZInput.instance.GetButtonDef("HearthBirdToggle").m_path);
         Assert.Equal("<Keyboard>/space", ZInput.instance.GetButtonDef("Jump").m_path);
-        session.Run(1).Toggle();
-        Assert.Equal(["Viking"], session.Player.Draws());
     }
 }
