@@ -1,6 +1,7 @@
 // The game's and BepInEx's part: a single-player session on the stand-ins, with HearthBird loaded into it as BepInEx does.
 using BepInEx;
 using BepInEx.Bootstrap;
+using HarmonyLib;
 using System;
 using System.Linq;
 using System.Reflection;
@@ -104,6 +105,10 @@ public sealed class Session : IDisposable
     /// <summary>The names of a character's renderers that draw.</summary>
     public static string[] Draws(Character character) =>
         character.GetComponentsInChildren<Renderer>().Where(r => !r.forceRenderingOff).Select(r => r.name).ToArray();
+
+    /// <summary>The Harmony patches that the plugin owns now.</summary>
+    public static int OwnedHooks() => Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+        .Sum(info => info.Prefixes.Concat(info.Postfixes).Count(patch => patch.owner == Plugin.Guid));
 
     /// <summary>The HUD's texts that are shown.</summary>
     public string[] HudTexts() => Hud.GetComponentsInChildren<TMP_Text>().Select(t => t.text).Where(t => t != "").ToArray();

@@ -1,4 +1,3 @@
-using HarmonyLib;
 using HearthBird.Host;
 using System;
 using System.IO;
@@ -20,8 +19,6 @@ static class Game
     }
     public static Session Toggle(this Session session) => session.Run(1, "b").Run(1);
     public static string[] Draws(this Character character) => Session.Draws(character);
-    public static int OwnedHooks() => Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
-        .Sum(info => info.Prefixes.Concat(info.Postfixes).Count(patch => patch.owner == Plugin.Guid));
     public static T Make<T>(Transform parent = null) where T : Component
     {
         var go = new GameObject(typeof(T).Name, typeof(RectTransform), typeof(T));

@@ -15,10 +15,10 @@ public class PluginTests
         using var log = new Log();
         using var session = Game.Start().Run(1).Toggle().Run(10, "space");
         Assert.Contains("Hearth Bird 0.1.1 loaded; all 17 bird hooks verified.", log.ToString());
-        Assert.Equal(17, Game.OwnedHooks());
+        Assert.Equal(17, Session.OwnedHooks());
         Assert.NotEmpty(session.HudTexts());
         UnityEngine.Object.Destroy(session.Loader);
-        Assert.Equal(0, Game.OwnedHooks());
+        Assert.Equal(0, Session.OwnedHooks());
         Assert.Empty(session.HudTexts());
         Assert.Equal(["Viking"], session.Player.Draws());
         Assert.Equal(.5f, session.Player.GetCollider().radius);
@@ -37,7 +37,7 @@ public class PluginTests
             session.Load().Run(1).Toggle();
             Assert.Equal(loaded, log.ToString().Contains("loaded; all 17 bird hooks verified."));
             Assert.Equal(!loaded, log.ToString().Contains("Hearth Bird disabled before use: System.InvalidOperationException: Upgrade HearthSort to 0.1.15"));
-            Assert.Equal(loaded ? 17 : 0, Game.OwnedHooks());
+            Assert.Equal(loaded ? 17 : 0, Session.OwnedHooks());
             Assert.Equal(loaded ? "CrowLanded" : "Viking", Assert.Single(session.Player.Draws()));
         }
     }
