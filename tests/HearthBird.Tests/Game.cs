@@ -1,7 +1,6 @@
 using HearthBird.Host;
 using System;
 using System.IO;
-using System.Linq;
 using UnityEngine;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
