@@ -34,7 +34,7 @@ internal sealed class BirdEnergy
     {
         if (player != Player.m_localPlayer) return;
         Bind(player);
-        if (current != null) player.m_customData["HearthBird.flightEnergy"] = current.Save();
+        if (current != null) player.m_customData[FlightEnergy.SaveKey] = current.Save();
     }
 
     internal void Tick(Player player, float dt)
@@ -106,8 +106,8 @@ internal sealed class BirdEnergy
         }
         root.anchoredPosition = hud.m_staminaBar2Root.anchoredPosition + new Vector2(0f, 38f);
         root.localScale = hud.m_staminaBar2Root.localScale;
-        root.gameObject.SetActive(BirdForm.IsActive(player) && current.Value < 100d && !player.IsDead() && !player.InIntro() && hud.IsVisible() && !Hud.IsUserHidden());
-        float fraction = (float)(current.Value / 100d);
+        root.gameObject.SetActive(BirdForm.IsActive(player) && current.Value < FlightEnergy.Maximum && !player.IsDead() && !player.InIntro() && hud.IsVisible() && !Hud.IsUserHidden());
+        float fraction = (float)(current.Value / FlightEnergy.Maximum);
         fill.sizeDelta = new(200f * fraction, 16f);
         fillImage.color = fraction <= 0.2f ? new Color(.94f, .48f, .22f) : new Color(.35f, .8f, .88f);
         int whole = Mathf.FloorToInt((float)current.Value);

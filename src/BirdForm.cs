@@ -131,7 +131,7 @@ internal sealed class BirdForm : MonoBehaviour
         capsule.height = Mathf.Min(oldHeight, BirdHeight);
         var oldBottom = oldCenter.y - Mathf.Max(oldHeight, oldRadius * 2f) * 0.5f;
         capsule.center = new Vector3(oldCenter.x, oldBottom + Mathf.Max(capsule.height, capsule.radius * 2f) * 0.5f, oldCenter.z);
-        airspeed = flying ? 4f : 0f;
+        airspeed = flying ? HearthBird.Core.BirdFlight.TakeoffSpeed : 0f;
         sprinting = false;
         sprintInput = default;
         if (player == Player.m_localPlayer)
@@ -247,7 +247,7 @@ internal sealed class BirdForm : MonoBehaviour
             takeoff = false;
             flying = true;
             launchedAt = Time.time;
-            airspeed = 4f;
+            airspeed = HearthBird.Core.BirdFlight.TakeoffSpeed;
             direction = (player.transform.forward + Vector3.up * .65f).normalized;
             GroundTouch(player) = 1f;
         }
@@ -256,7 +256,7 @@ internal sealed class BirdForm : MonoBehaviour
             flying = true;
             launchedAt = Time.time - 1f;
             direction = player.transform.forward;
-            airspeed = 4f;
+            airspeed = HearthBird.Core.BirdFlight.TakeoffSpeed;
         }
         if (flying && HearthBird.Core.BirdFlight.CanLand(Time.time - launchedAt, player.IsOnGround(), direction.y, landing))
         {
@@ -284,10 +284,10 @@ internal sealed class BirdForm : MonoBehaviour
         var target = horiz.normalized * Mathf.Cos(targetPitch) + Vector3.up * Mathf.Sin(targetPitch);
         if (landing) target = (horiz.normalized - Vector3.up * 0.45f).normalized;
         if (Time.time - launchedAt < .35f) target = (horiz.normalized + Vector3.up * .65f).normalized;
-        direction = Vector3.RotateTowards(direction, target, 100f * Mathf.Deg2Rad * dt, 1f).normalized;
+        direction = Vector3.RotateTowards(direction, target, HearthBird.Core.BirdFlight.TurnDegrees * Mathf.Deg2Rad * dt, 1f).normalized;
         airspeed = HearthBird.Core.BirdFlight.StepSpeed(airspeed, direction.y, sprinting, dt);
         var stepDistance = airspeed * dt;
-        var hitsBuilding = body.SweepTest(direction, out var hit, stepDistance + .04f, QueryTriggerInteraction.Ignore);
+        var hitsBuilding = body.SweepTest(direction, out var hit, stepDistance + HearthBird.Core.BirdFlight.Skin, QueryTriggerInteraction.Ignore);
         if (hitsBuilding && hit.normal.y > BirdHeight && direction.y < 0f && Time.time - launchedAt > .45f)
         {
             flying = false;

@@ -22,7 +22,7 @@ namespace HearthBird
 
         internal bool IsBird(Character player) =>
             player is Player && !player.IsDead() && !player.IsTeleporting() && !player.InCutscene() &&
-            Time.unscaledTime - receivedAt < 8f && visible.Contains(player.GetZDOID());
+            CanUse && visible.Contains(player.GetZDOID());
 
         internal void HideMapBirds(List<ZNet.PlayerInfo> playerList)
         {

@@ -40,7 +40,7 @@ namespace HearthBird
                 patches.PatchAll(typeof(BirdPatches).Assembly);
                 VerifyPatches();
                 BirdBindings.Register(ZInput.instance, true);
-                Logger.LogInfo("Hearth Bird 0.1.1 loaded; all 17 bird hooks verified.");
+                Logger.LogInfo("Hearth Bird " + Version + " loaded; all 17 bird hooks verified.");
             }
             catch (Exception e)
             {
