@@ -51,7 +51,7 @@ namespace HearthBird
         }
         private static void VerifyPatches()
         {
-            int expected = 0;
+            int verified = 0;
             foreach (MethodInfo patch in typeof(BirdPatches)
                 .GetMethods(BindingFlags.NonPublic | BindingFlags.Static))
             {
@@ -62,9 +62,9 @@ namespace HearthBird
                     ? current?.Prefixes : current?.Postfixes;
                 if (owned == null || !owned.Any(p => p.owner == Guid && p.PatchMethod == patch))
                     throw new InvalidOperationException("Required bird hook did not attach: " + original);
-                expected++;
+                verified++;
             }
-            if (expected != 17) throw new InvalidOperationException("Unexpected Hearth Bird hook count: " + expected);
+            if (verified != 17) throw new InvalidOperationException("Unexpected Hearth Bird hook count: " + verified);
         }
         private void Update()
         {

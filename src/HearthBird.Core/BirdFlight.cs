@@ -40,10 +40,10 @@ namespace HearthBird.Core
         public const float PitchSpeedAdjustment = .25f;
         public const float Acceleration = 10f, Deceleration = 4f, TurnDegrees = 100f, Skin = .04f;
 
-        public static float Pitch(float lookY) => (float)Math.Asin((double)Math.Max(-.64f, Math.Min(.64f, lookY)));
+        public static float Pitch(float lookY) => (float)Math.Asin(Math.Max(-.64f, Math.Min(.64f, lookY)));
 
         public static bool CanLand(float airborneFor, bool contact, float verticalHeading, bool landing) =>
-            airborneFor > .45f & contact && (landing || verticalHeading < .12f);
+            airborneFor > .45f && contact && (landing || verticalHeading < .12f);
 
         private static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
         private static float BoundedSpeed(float speed) => Finite(speed) ? Math.Max(0f, Math.Min(MaximumSpeed, speed)) : 0f;
