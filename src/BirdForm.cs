@@ -288,7 +288,7 @@ internal sealed class BirdForm : MonoBehaviour
         airspeed = HearthBird.Core.BirdFlight.StepSpeed(airspeed, direction.y, sprinting, dt);
         var stepDistance = airspeed * dt;
         var hitsBuilding = body.SweepTest(direction, out var hit, stepDistance + HearthBird.Core.BirdFlight.Skin, QueryTriggerInteraction.Ignore);
-        if (hitsBuilding && hit.normal.y > BirdHeight && direction.y < 0f && Time.time - launchedAt > .45f)
+        if (hitsBuilding && hit.normal.y > .55f && direction.y < 0f && Time.time - launchedAt > .45f)
         {
             flying = false;
             airspeed = 0f;
@@ -414,7 +414,7 @@ internal sealed class BirdForm : MonoBehaviour
         p.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
         p.GetComponent<ParticleSystemRenderer>().sharedMaterial = renderer.sharedMaterial;
         var main = p.main;
-        main.loop = false; main.duration = .3f; main.startLifetime = BirdHeight; main.startSpeed = .35f;
+        main.loop = false; main.duration = .3f; main.startLifetime = .55f; main.startSpeed = .35f;
         main.startSize = .06f; main.startColor = new Color(.65f, .68f, .72f, .3f);
         main.simulationSpace = ParticleSystemSimulationSpace.World; main.maxParticles = 12;
         var emission = p.emission;
