@@ -287,8 +287,8 @@ internal sealed class BirdForm : MonoBehaviour
         direction = Vector3.RotateTowards(direction, target, HearthBird.Core.BirdFlight.TurnDegrees * Mathf.Deg2Rad * dt, 1f).normalized;
         airspeed = HearthBird.Core.BirdFlight.StepSpeed(airspeed, direction.y, sprinting, dt);
         var stepDistance = airspeed * dt;
-        var hitsBuilding = body.SweepTest(direction, out var hit, stepDistance + HearthBird.Core.BirdFlight.Skin, QueryTriggerInteraction.Ignore);
-        if (hitsBuilding && hit.normal.y > .55f && direction.y < 0f && Time.time - launchedAt > .45f)
+        var hitsObstacle = body.SweepTest(direction, out var hit, stepDistance + HearthBird.Core.BirdFlight.Skin, QueryTriggerInteraction.Ignore);
+        if (hitsObstacle && hit.normal.y > .55f && direction.y < 0f && Time.time - launchedAt > .45f)
         {
             flying = false;
             airspeed = 0f;
@@ -299,7 +299,7 @@ internal sealed class BirdForm : MonoBehaviour
             return true;
         }
         body.useGravity = false;
-        airspeed = HearthBird.Core.BirdFlight.SweptSpeed(airspeed, dt, hitsBuilding ? hit.distance : null);
+        airspeed = HearthBird.Core.BirdFlight.SweptSpeed(airspeed, dt, hitsObstacle ? hit.distance : null);
         body.linearVelocity = direction * airspeed;
         body.angularVelocity = Vector3.zero;
         var flat = new Vector3(direction.x, 0f, direction.z);
